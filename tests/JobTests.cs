@@ -42,7 +42,8 @@ namespace Solrovik
 			Assert.True(part.Exists&&part.Length>0&&part.Length<catalog.Archive.Size);
 			var archive=InstallerEngine.Download(server.Feed,catalog.Archive,work,CancellationToken.None,(done,total)=>{});
 			Assert.True(Core.Matches(archive,catalog.Archive));
-			lock(server.Requests)Assert.Contains(server.Requests,r=>r.Contains("(bytes="+part.Length+"-) -> 206"));
+			// The server prints a request once it has answered it.
+			Assert.True(SpinWait.SpinUntil(()=>{lock(server.Requests)return server.Requests.Any(r=>r.Contains("(bytes="+part.Length+"-) -> 206"));},5000));
 		}
 	}
 
