@@ -248,6 +248,9 @@ namespace Solrovik
                     }
                     finally { mutex.ReleaseMutex(); mutex.Dispose(); }
                 });
+                // The install is reported as complete first, so that a shortcut note is not
+                // overwritten by the completion text.
+                ShowCompleted(root);
                 if (createShortcut)
                 {
                     // A shortcut failure is logged and shown as a note, but the install is still
@@ -255,7 +258,6 @@ namespace Solrovik
                     try { CreateShortcut(root); }
                     catch (Exception exception) { Core.Log(root, exception); detail.Text = "Cliente instalado. O atalho não pôde ser criado; abra o launcher na pasta do jogo."; }
                 }
-                ShowCompleted(root);
             }
             catch (OperationCanceledException) { Report("Download pausado", "Clique em CONTINUAR para retomar a instalação.", "Seu download foi preservado", bar.Value, true); start.Text = "CONTINUAR"; }
             catch (Exception exception) { Core.Log(root, exception); if (token.IsCancellationRequested) { Report("Download pausado", "Clique em CONTINUAR para retomar a instalação.", "Seu download foi preservado", bar.Value, true); start.Text = "CONTINUAR"; } else { Report("Não foi possível concluir", exception.GetBaseException().Message, "Verifique a conexão, a pasta e o espaço disponível.", bar.Value, true); start.Text = "TENTAR NOVAMENTE"; } }

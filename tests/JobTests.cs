@@ -24,6 +24,8 @@ namespace Solrovik
 				form.Controls.OfType<TextBox>().Single().Text=root;
 				start.PerformClick();Support.Pump(()=>start.Text=="CONCLUIR"||start.Text=="TENTAR NOVAMENTE",120);
 				Assert.Equal("CONCLUIR",start.Text);
+				// Mono has no COM, so the shortcut fails and its note must outlast the completion text.
+				Assert.Contains(form.Controls.OfType<Label>(),l=>l.Text.StartsWith("Cliente instalado. O atalho"));
 				Assert.All(catalog.Files,f=>Assert.True(Core.Matches(Core.SafePath(root,f.Path),f),f.Path));
 				var config=Core.Json().Deserialize<Config>(File.ReadAllText(Path.Combine(root,"SolrovikLauncher.json")));
 				Assert.Equal(root,config.GameDirectory);Assert.Equal(Core.FeedUri(Core.Resource("endpoint.txt")).AbsoluteUri,config.FeedUrl);
