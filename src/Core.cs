@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -60,15 +61,16 @@ namespace Solrovik
 			}
 			journal.Status="undone";AtomicText(Path.Combine(tx,"journal.json"),Json().Serialize(journal));
 		}
-		// A journal still "applying" belongs to an install that crashed midway.
-		public static void Recover(string root){
-			var folder=Transactions(root);if(!Directory.Exists(folder))return;
-			foreach(var tx in Directory.GetDirectories(folder)){var path=Path.Combine(tx,"journal.json");if(!File.Exists(path))continue;var journal=Json().Deserialize<Journal>(File.ReadAllText(path));if(journal!=null&&journal.Status=="applying")Rollback(root,tx,journal);}
+		// Each transaction folder under root with the journal it holds, keyed by the folder.
+		static List<KeyValuePair<string,Journal>> Journals(string root){
+			var folder=Transactions(root);if(!Directory.Exists(folder))return new List<KeyValuePair<string,Journal>>();
+			return Directory.GetDirectories(folder).Where(tx=>File.Exists(Path.Combine(tx,"journal.json"))).Select(tx=>new KeyValuePair<string,Journal>(tx,Json().Deserialize<Journal>(File.ReadAllText(Path.Combine(tx,"journal.json"))))).Where(t=>t.Value!=null).ToList();
 		}
+		// A journal still "applying" belongs to an install that crashed midway.
+		public static void Recover(string root){foreach(var t in Journals(root))if(t.Value.Status=="applying")Rollback(root,t.Key,t.Value);}
 		public static void CleanupState(string root){
-			var folder=Transactions(root);if(!Directory.Exists(folder))return;
-			foreach(var tx in Directory.GetDirectories(folder)){var path=Path.Combine(tx,"journal.json");if(!File.Exists(path))continue;var journal=Json().Deserialize<Journal>(File.ReadAllText(path));if(journal!=null&&(journal.Status=="complete"||journal.Status=="undone"))Directory.Delete(tx,true);}
-			if(!Directory.EnumerateFileSystemEntries(folder).Any())Directory.Delete(folder);
+			foreach(var t in Journals(root))if(t.Value.Status=="complete"||t.Value.Status=="undone")Directory.Delete(t.Key,true);
+			var folder=Transactions(root);if(Directory.Exists(folder)&&!Directory.EnumerateFileSystemEntries(folder).Any())Directory.Delete(folder);
 		}
 		public static void EnsureClosed(string root){
 			foreach(var name in new[]{"main","SolrovikLauncher"})foreach(var process in Process.GetProcessesByName(name))using(process){

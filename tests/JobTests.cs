@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -51,8 +50,6 @@ namespace Solrovik
 
 	public class JobTests
 	{
-		static Dictionary<string,byte[]> Sample(){return new Dictionary<string,byte[]>{{"main.exe",Encoding.UTF8.GetBytes("new main")},{"Solrovik.dll",Encoding.UTF8.GetBytes("library")},{"Data/Item.bmd",Encoding.UTF8.GetBytes("items")},{"SolrovikLauncher.exe",Encoding.UTF8.GetBytes("launcher")}};}
-
 		[Fact]
 		public void RenderPreviewWritesTheWindowAsPng(){
 			var file=Path.Combine(Support.NewFolder(),"preview.png");
@@ -70,22 +67,22 @@ namespace Solrovik
 
 		[Fact]
 		public void StagedUpdateInstallsThenPlansOnlyTheChangedFile(){
-			var packed=Support.NewFolder();var root=Support.NewFolder();var catalog=Support.Pack(packed,Sample());var work=InstallerEngine.Work(root,catalog);
+			var packed=Support.NewFolder();var root=Support.NewFolder();var catalog=Support.Pack(packed,Support.Sample());var work=InstallerEngine.Work(root,catalog);
 			var staged=InstallerEngine.Extract(Path.Combine(packed,catalog.Archive.Path),work,catalog,CancellationToken.None,(i,n,p)=>{});
-			InstallerEngine.ApplyStaged(root,staged,InstallerEngine.Plan(root,staged,catalog,"http://127.0.0.1:8470/",CancellationToken.None),(i,n,p)=>{});
+			InstallerEngine.ApplyStaged(root,staged,InstallerEngine.Plan(root,staged,catalog,Core.Resource("endpoint.txt"),CancellationToken.None),(i,n,p)=>{});
 			Assert.All(catalog.Files,f=>Assert.True(Core.Matches(Core.SafePath(root,f.Path),f)));
 			File.WriteAllText(Path.Combine(root,"Data","Item.bmd"),"edited");
-			Assert.Equal(new[]{"Data/Item.bmd"},InstallerEngine.Plan(root,staged,catalog,"http://127.0.0.1:8470/",CancellationToken.None).Select(e=>e.Path));
+			Assert.Equal(new[]{"Data/Item.bmd"},InstallerEngine.Plan(root,staged,catalog,Core.Resource("endpoint.txt"),CancellationToken.None).Select(e=>e.Path));
 			InstallerEngine.CleanupWork(root,catalog);Assert.False(Directory.Exists(work));
 		}
 
 		[Fact]
 		public void FailedInstallLeavesTheFolderAsItWas(){
-			var work=Support.NewFolder();var root=Support.NewFolder();var files=Sample();
+			var work=Support.NewFolder();var root=Support.NewFolder();var files=Support.Sample();
 			var bulk=new byte[2<<20];new Random(3).NextBytes(bulk);files["Data/Bulk.bin"]=bulk;
 			var catalog=Support.Pack(work,files);catalog.Files.Single(f=>f.Path=="Data/Bulk.bin").Sha256=Core.Hash(new byte[1]);
 			File.WriteAllText(Path.Combine(root,"main.exe"),"old main");
-			Assert.ThrowsAny<Exception>(()=>InstallerEngine.InstallPackage(Path.Combine(work,catalog.Archive.Path),root,catalog,"http://127.0.0.1:8470/",CancellationToken.None,(i,n,p)=>{}));
+			Assert.ThrowsAny<Exception>(()=>InstallerEngine.InstallPackage(Path.Combine(work,catalog.Archive.Path),root,catalog,Core.Resource("endpoint.txt"),CancellationToken.None,(i,n,p)=>{}));
 			Assert.Equal("old main",File.ReadAllText(Path.Combine(root,"main.exe")));
 			Assert.Equal(new[]{"main.exe"},Directory.GetFiles(root,"*",SearchOption.AllDirectories).Where(f=>!f.Contains(".solrovik")).Select(Path.GetFileName));
 		}

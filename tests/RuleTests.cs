@@ -16,7 +16,7 @@ namespace Solrovik
 
 		[Fact]
 		public void ReadCatalogRefusesABadSignatureAndADisallowedFile(){
-			var catalog=Support.Pack(Support.NewFolder(),new System.Collections.Generic.Dictionary<string,byte[]>{{"main.exe",new byte[]{1}},{"SolrovikLauncher.exe",new byte[]{2}},{"Data/Item.bmd",new byte[]{3}},{"Solrovik.dll",new byte[]{4}}});
+			var catalog=Support.Pack(Support.NewFolder(),Support.Sample());
 			var key=Core.Resource("public-key.xml");var good=Encoding.UTF8.GetBytes(Core.Json().Serialize(catalog));
 			Assert.Equal(4,InstallerEngine.ReadCatalog(Signed(good,good),key).Files.Count);
 			Assert.Contains("assinatura",Assert.Throws<InvalidDataException>(()=>InstallerEngine.ReadCatalog(Signed(good,Encoding.UTF8.GetBytes("other")),key)).Message);

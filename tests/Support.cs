@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace Solrovik
@@ -14,6 +15,7 @@ namespace Solrovik
 		public static string NewFolder(){var path=Path.Combine(Path.GetTempPath(),"solrovik-test-"+Guid.NewGuid().ToString("N").Substring(0,8));Directory.CreateDirectory(path);return path;}
 		public static Process Mono(string exe,string arguments){return Process.Start(new ProcessStartInfo("mono","\""+Path.Combine(Here,exe)+"\" "+arguments){UseShellExecute=false,RedirectStandardOutput=true});}
 
+		public static Dictionary<string,byte[]> Sample(){return new Dictionary<string,byte[]>{{"main.exe",Encoding.UTF8.GetBytes("new main")},{"Solrovik.dll",Encoding.UTF8.GetBytes("library")},{"Data/Item.bmd",Encoding.UTF8.GetBytes("items")},{"SolrovikLauncher.exe",Encoding.UTF8.GetBytes("launcher")}};}
 		// Zips the files into the folder and returns the catalogue that describes them.
 		public static InstallerCatalog Pack(string folder,Dictionary<string,byte[]> files){
 			var zip=Path.Combine(folder,"package.zip");
