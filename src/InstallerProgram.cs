@@ -23,7 +23,7 @@ namespace Solrovik
 					form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-30000,-30000);form.Show();Application.DoEvents();
 					using(var image=new Bitmap(form.Width,form.Height))
 					{
-						form.DrawToBitmap(image,form.ClientRectangle);image.Save(args[1],ImageFormat.Png);
+						form.DrawToBitmap(image,new Rectangle(Point.Empty,form.Size));image.Save(args[1],ImageFormat.Png);
 					}
 					form.Close();
 				}
