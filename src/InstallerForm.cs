@@ -217,9 +217,9 @@ namespace Solrovik
                         // start. After that, the download and install steps receive the token
                         // themselves.
                         token.ThrowIfCancellationRequested(); InstallerEngine.CheckSpace(root, catalog);
-                        string zip = InstallerEngine.Work(root, catalog);
+                        string work = InstallerEngine.Work(root, catalog);
                         Stopwatch watch = Stopwatch.StartNew(); long first = -1;
-                        string archive = InstallerEngine.Download(feed, catalog.Archive, zip, token, delegate(long done, long total)
+                        string archive = InstallerEngine.Download(feed, catalog.Archive, work, token, delegate(long done, long total)
                         {
                             if (first < 0) first = done;
                             // Speed counts only bytes fetched in this session, measured from the
@@ -235,7 +235,7 @@ namespace Solrovik
                         // The total is Files.Count + 1. This matches a step that the package
                         // install performs beyond the per-file entries.
                         ReportInstallation(0, catalog.Files.Count + 1);
-                        InstallerEngine.InstallPackage(archive, root, catalog, Core.Resource("endpoint.txt"), token, delegate(int i, int total, string path) { ReportInstallation(i, total); }, delegate(string text) { Report("Instalando o MU Solrovik", text, "Download concluído e verificado", 250, true); });
+                        InstallerEngine.InstallPackage(archive, root, catalog, Core.Resource("endpoint.txt"), token, delegate(int done, int total, string path) { ReportInstallation(done, total); }, delegate(string text) { Report("Instalando o MU Solrovik", text, "Download concluído e verificado", 250, true); });
                         Core.AtomicText(Core.SafePath(root, ".solrovik/installation.json"), Core.Json().Serialize(new { installerVersion = "1.0.4", package = catalog.Archive.Sha256, completedAtUtc = DateTimeOffset.UtcNow.ToString("o") }));
                         Report("Finalizando sua instalação", "Removendo os arquivos temporários da instalação…", "Cliente instalado e verificado", 980, true);
                         // Cleanup failures are only logged. The client is already installed and
