@@ -25,14 +25,14 @@ namespace Solrovik
 			{
 				if(preparation!=null)preparation("Conferindo o pacote baixado…");
 				if(!Core.Matches(archive,catalog.Archive))throw new InvalidDataException("Pacote do cliente não passou na conferência SHA-256.");
-				var expected=catalog.Files.ToDictionary(e=>e.Path,StringComparer.OrdinalIgnoreCase);var seenExact=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+				var expected=catalog.Files.ToDictionary(e=>e.Path,StringComparer.OrdinalIgnoreCase);var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 				// Each zip entry must be listed in the catalogue, appear once (case-insensitively)
 				// and have the catalogued size, so a renamed, duplicated or padded entry fails
 				// before anything is written.
-				using(var verify=new ZipArchive(package,ZipArchiveMode.Read,true))foreach(var item in verify.Entries){token.ThrowIfCancellationRequested();Entry expectedEntry;if(!expected.TryGetValue(item.FullName,out expectedEntry)||!seenExact.Add(item.FullName)||item.Length!=expectedEntry.Size)throw new InvalidDataException("Conteúdo inesperado no pacote: "+item.FullName);Core.ValidateRelativePath(item.FullName);}
+				using(var verify=new ZipArchive(package,ZipArchiveMode.Read,true))foreach(var item in verify.Entries){token.ThrowIfCancellationRequested();Entry expectedEntry;if(!expected.TryGetValue(item.FullName,out expectedEntry)||!seen.Add(item.FullName)||item.Length!=expectedEntry.Size)throw new InvalidDataException("Conteúdo inesperado no pacote: "+item.FullName);Core.ValidateRelativePath(item.FullName);}
 				// Together with the per-entry checks, equal counts mean the archive holds exactly
 				// the catalogued files, none missing.
-				if(seenExact.Count!=expected.Count)throw new InvalidDataException("O pacote está incompleto.");
+				if(seen.Count!=expected.Count)throw new InvalidDataException("O pacote está incompleto.");
 				var config=Encoding.UTF8.GetBytes(Core.Json().Serialize(new Config{FeedUrl=Core.FeedUri(updaterFeed).AbsoluteUri,GameDirectory=root}));
 				var files=new List<Entry>(catalog.Files);files.Add(new Entry{Path="SolrovikLauncher.json",Size=config.Length,Sha256=Core.Hash(config)});
 				var tx=Path.Combine(Core.Transactions(root),Guid.NewGuid().ToString("N"));Directory.CreateDirectory(tx);var journal=new Journal{Status="applying"};
@@ -126,14 +126,14 @@ namespace Solrovik
 		/// An existing folder keeps its permissions; only a newly created one grants the current
 		/// user Modify, inherited by subfolders and files.
 		/// </summary>
-		public static void PrepareDirectory(string root){if(Directory.Exists(root))return;Directory.CreateDirectory(root);var d=Directory.GetAccessControl(root);d.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.Modify,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(root,d);}
+		public static void PrepareDirectory(string root){if(Directory.Exists(root))return;Directory.CreateDirectory(root);var security=Directory.GetAccessControl(root);security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User,FileSystemRights.Modify,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(root,security);}
 		public static string Work(string root,InstallerCatalog catalog)
 		{
 			// The work folder is named after the first 16 hex characters of the archive hash, so a
 			// different package never reuses stale downloads.
 			return Core.SafePath(root,".solrovik/setup-"+catalog.Archive.Sha256.Substring(0,16));
 		}
-				public static string Download(Uri feed,Entry archive,string work,CancellationToken token,Action<long,long> progress)
+		public static string Download(Uri feed,Entry archive,string work,CancellationToken token,Action<long,long> progress)
 		{
 			// A finished archive already matching the catalogue size and hash is reused, so a
 			// rerun after a crash skips the download entirely.
